@@ -1,0 +1,25 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+
+namespace KeymanLink.My
+{
+    [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "8.0.0.0")]
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal sealed class MySettings : ApplicationSettingsBase
+    {
+        private static MySettings defaultInstance = (MySettings)Synchronized(new MySettings());
+
+        [DebuggerNonUserCode]
+        public MySettings() { }
+
+        public static MySettings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+    }
+}
