@@ -83,7 +83,7 @@ namespace KeymanLink
         {
             string a = null, b = "Keyman50";
 
-            return KeymanLink_Windows.FindWindow(ref a, ref b) != 0;
+            return KeymanLink_Windows.FindWindow(a, ref b) != 0;
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ namespace KeymanLink
                                     // Entry j starts j struct sizes past the block start. For
                                     // example, entry 3 begins at mem plus three times
                                     // SizeOf(KEYBOARDINFO).
-                                    kbdptr = (IntPtr)checked(mem.ToInt32() + (Marshal.SizeOf(typeof(KeymanLink_API.KEYBOARDINFO)) * j));
+                                    kbdptr = (IntPtr)checked(mem.ToInt64() + (Marshal.SizeOf(typeof(KeymanLink_API.KEYBOARDINFO)) * j));
 
                                     object o = Marshal.PtrToStructure(kbdptr, typeof(KeymanLink_API.KEYBOARDINFO));
                                     KeymanLink_API.KEYBOARDINFO kbdinfo = o == null ? default : (KeymanLink_API.KEYBOARDINFO)o;
@@ -285,13 +285,13 @@ namespace KeymanLink
 
                                     // A nonzero pKeyboard gives the name through GetSystemStore.
                                     // Otherwise the name comes from the fixed character array
-                                    // copied with the entry.
+                                    // copied with the entry, ended at its NUL padding.
                                     int intfstore = kbds[i].pKeyboard;
                                     if (intfstore != 0)
                                         kbdname = KeymanLink_API.GetSystemStore(intfstore, KeymanLink_API.TSS_NAME);
                                     else
                                     {
-                                        kbdname = new string(kbds[i].KbdName);
+                                        kbdname = new string(kbds[i].KbdName).TrimEnd('\0');
                                     }
 
                                     Keyboards[i] = new KeymanKeyboard(kbdname, kbds[i].KeymanID);
@@ -509,7 +509,7 @@ namespace KeymanLink
             public static extern int lstrlenW([MarshalAs(UnmanagedType.VBByRefStr)] ref string lpString1);
 
             [DllImport("User32", EntryPoint = "FindWindowA", SetLastError = true)]
-            public static extern int FindWindow([MarshalAs(UnmanagedType.VBByRefStr)] ref string clName, [MarshalAs(UnmanagedType.VBByRefStr)] ref string wName);
+            public static extern int FindWindow(string clName, [MarshalAs(UnmanagedType.VBByRefStr)] ref string wName);
             [DllImport("User32", EntryPoint = "RegisterWindowMessageA", SetLastError = true)]
             public static extern int RegisterWindowMessage([MarshalAs(UnmanagedType.VBByRefStr)] ref string MessageID);
             [DllImport("User32", SetLastError = true)]
