@@ -11,41 +11,40 @@ typedef struct {
     int pKeyboard, nIMDLLs, IMDLLs;
 } KEYBOARDINFO;
 
-/* Line n (from 0) of the running Keyman's list split into its id, name and name store (NULL
-   when it has none); returns the malloc'd text that holds them, or NULL past the list. */
-static char *keyboard(int n, int *id, char **name, char **store)
+/* The keyboard on the line at line of the list's text, split in place into its id, name and
+   name store (NULL when it has none); returns where the next line starts, NULL past the list. */
+static char *keyboard(char *line, int *id, char **name, char **store)
 {
-    char *text = stub_read("keyman/keyboards", NULL), *line = text, *p;
-    for (; line && n > 0; n--)
-        line = (p = strchr(line, '\n')) ? p + 1 : NULL;
-    if (!line || !*line) {
-        free(text);
+    char *next, *p;
+    if (!line || !*line)
         return NULL;
-    }
-    line[strcspn(line, "\r\n")] = 0;
+    next = line + strcspn(line, "\n");
+    next = *next ? (*next = 0, next + 1) : next;
+    line[strcspn(line, "\r")] = 0;
     *id = atoi(line);
     *name = (p = strchr(line, '\t')) ? p + 1 : "";
     *store = (p = strchr(*name, '\t')) ? (*p = 0, p + 1) : NULL;
-    return text;
+    return next;
 }
 
 /* A NULL buffer asks for the count; else up to *pCount entries are filled. pKeyboard is the
    keyboard's line number + 1 where it has a name store. 0 when Keyman is not running. */
 int Keyman_BuildKeyboardList(KEYBOARDINFO *pKbdInfo, int *pCount)
 {
-    char *text, *name, *store;
+    char *text, *line, *name, *store;
     int n, id;
     if (!stub_window("Keyman50"))
         return 0;
-    for (n = 0; (!pKbdInfo || n < *pCount) && (text = keyboard(n, &id, &name, &store)); n++) {
+    text = line = stub_read("keyman/keyboards", NULL);
+    for (n = 0; (!pKbdInfo || n < *pCount) && (line = keyboard(line, &id, &name, &store)); n++) {
         if (pKbdInfo) {
             memset(&pKbdInfo[n], 0, sizeof *pKbdInfo);
             pKbdInfo[n].KeymanID = id;
             strncpy(pKbdInfo[n].KbdName, name, 255);
             pKbdInfo[n].pKeyboard = store ? n + 1 : 0;
         }
-        free(text);
     }
+    free(text);
     *pCount = n;
     return 1;
 }
@@ -54,12 +53,14 @@ int Keyman_BuildKeyboardList(KEYBOARDINFO *pKbdInfo, int *pCount)
    UTF-16 string, which Mono frees; NULL when it has none. */
 unsigned short *GetSystemStore(int pKeybd, int Index)
 {
-    char *name, *store, *in, *out, *result = NULL;
+    char *text = stub_read("keyman/keyboards", NULL), *line = text;
+    char *name, *store = NULL, *in, *out, *result = NULL;
     int id;
-    char *text = Index == 7 ? keyboard(pKeybd - 1, &id, &name, &store) : NULL;
     size_t inleft, outleft;
     iconv_t cd;
-    if (text && store) {
+    while (line && pKeybd-- > 0)
+        line = keyboard(line, &id, &name, &store);
+    if (Index == 7 && line && store) {
         in = store;
         inleft = strlen(store);
         outleft = 2 * inleft;
