@@ -117,12 +117,17 @@ namespace KeymanLinkTests
         }
 
         [Fact]
-        public void StartKeymanIsTrueWhenRunningAndFalseForFiveOnly()
+        public void StartKeymanIsFalseForFiveOnlyOrNoWindowInTimeAndTrueWhenRunning()
         {
             var link = new Link();
             Install("5.0", KeymanFolder);
             Assert.False(link.StartKeyman());
             Assert.False(link.KeymanOn());
+
+            // A 6.0 install whose keyman.exe ends without opening its window.
+            File.Copy("/bin/true", Path.Combine(root, "keyman.exe"));
+            Install("6.0", root + "/");
+            Assert.False(link.StartKeyman());
 
             Run();
             Assert.True(link.StartKeyman());
