@@ -81,9 +81,9 @@ namespace KeymanLink
 
         public bool KeymanOn()
         {
-            string a = null, b = "Keyman50";
+            string wName = "Keyman50";
 
-            return KeymanLink_Windows.FindWindow(a, ref b) != 0;
+            return KeymanLink_Windows.FindWindow(null, ref wName) != 0;
         }
 
         /// <summary>
@@ -102,33 +102,33 @@ namespace KeymanLink
         /// </summary>
         public object GetKeymanVersion(ref object Path)
         {
-            string a;
-            string c = KeymanLink_Windows.GetRegStringValue(KeymanLink_Windows.HKLM, "SOFTWARE\\Tavultesoft\\keyman\\6.0", "root path");
+            string keymanPath;
+            string rootPath = KeymanLink_Windows.GetRegStringValue(KeymanLink_Windows.HKLM, "SOFTWARE\\Tavultesoft\\keyman\\6.0", "root path");
 
-            if (Operators.CompareString(c, "", false) != 0)
+            if (Operators.CompareString(rootPath, "", false) != 0)
             {
                 // The registry root path is joined directly to the file name, so it must already
                 // end with a path separator.
-                a = c + "keyman.exe";
+                keymanPath = rootPath + "keyman.exe";
 
                 // Dir returns an empty string when the file does not exist, so a stale registry
                 // entry falls through to the next version.
-                if (Operators.CompareString(FileSystem.Dir(a), "", false) != 0)
+                if (Operators.CompareString(FileSystem.Dir(keymanPath), "", false) != 0)
                 {
-                    Path = a;
+                    Path = keymanPath;
                     return 60;
                 }
             }
 
-            c = KeymanLink_Windows.GetRegStringValue(KeymanLink_Windows.HKLM, "SOFTWARE\\Tavultesoft\\keyman\\5.0", "root path");
+            rootPath = KeymanLink_Windows.GetRegStringValue(KeymanLink_Windows.HKLM, "SOFTWARE\\Tavultesoft\\keyman\\5.0", "root path");
 
-            if (Operators.CompareString(c, "", false) != 0)
+            if (Operators.CompareString(rootPath, "", false) != 0)
             {
-                a = c + "keyman.exe";
+                keymanPath = rootPath + "keyman.exe";
 
-                if (Operators.CompareString(FileSystem.Dir(a), "", false) != 0)
+                if (Operators.CompareString(FileSystem.Dir(keymanPath), "", false) != 0)
                 {
-                    Path = a;
+                    Path = keymanPath;
                     return 50;
                 }
             }
@@ -140,7 +140,7 @@ namespace KeymanLink
 
         public bool StartKeyman()
         {
-            string a = default;
+            string keymanPath = default;
             int w;
 
             bool b;
@@ -150,20 +150,20 @@ namespace KeymanLink
                 return true;
             else
             {
-                object c = a;
-                object d = this.GetKeymanVersion(ref c);
+                object path = keymanPath;
+                object version = this.GetKeymanVersion(ref path);
 
-                a = Conversions.ToString(c);
+                keymanPath = Conversions.ToString(path);
 
                 // Only a version 6.0 install is launched. A 5.0 install or no install returns
                 // false without starting anything.
-                b = Operators.ConditionalCompareObjectNotEqual(d, 60, false);
+                b = Operators.ConditionalCompareObjectNotEqual(version, 60, false);
                 if (b)
                     return false;
                 else
                 {
                     // A zero process ID from Shell is treated as a failed launch.
-                    b = Interaction.Shell(a, AppWinStyle.MinimizedFocus) == 0;
+                    b = Interaction.Shell(keymanPath, AppWinStyle.MinimizedFocus) == 0;
                     if (b)
                         return false;
                     else
@@ -339,7 +339,7 @@ namespace KeymanLink
 
         public string KeyboardName(int KeybdNo)
         {
-            string a = "";
+            string name = "";
 
             bool b;
 
@@ -348,14 +348,14 @@ namespace KeymanLink
             {
                 // An index outside the list returns an empty string rather than throwing.
                 if (KeybdNo >= Keyboards.GetLowerBound(0) & KeybdNo <= Keyboards.GetUpperBound(0))
-                    a = Keyboards[KeybdNo].KbdName;
+                    name = Keyboards[KeybdNo].KbdName;
             }
             else
             {
                 throw new KeymanLinkException("Keyman could not be initialized");
             }
 
-            return a;
+            return name;
 
         }
 
@@ -439,8 +439,8 @@ namespace KeymanLink
             /// </summary>
             static KeymanLink_API()
             {
-                string RWM_KMSELECTLANG = "WM_KMSELECTLANG";
-                wm_kmselectlang = KeymanLink_Windows.RegisterWindowMessage(ref RWM_KMSELECTLANG);
+                string messageName = RWM_KMSELECTLANG;
+                wm_kmselectlang = KeymanLink_Windows.RegisterWindowMessage(ref messageName);
             }
 
             // Struct of KeymanID and keyboard name
