@@ -232,9 +232,9 @@ namespace KeymanLink
                         }
                         else
                         {
-                            Keyboards = new KeymanKeyboard[checked(count - 1 + 1)];
+                            Keyboards = new KeymanKeyboard[count];
 
-                            kbds = new KeymanLink_API.KEYBOARDINFO[checked(count - 1 + 1)];
+                            kbds = new KeymanLink_API.KEYBOARDINFO[count];
 
                             // One block holds every entry back to back, so its size is the struct
                             // size times the count the size query reported. The checked multiply
@@ -255,9 +255,7 @@ namespace KeymanLink
 
                                 IntPtr kbdptr = mem;
 
-                                int end = checked(count - 1);
-
-                                for (int j = 0, loopTo = end; j <= loopTo; j++)
+                                for (int j = 0; j < count; j++)
                                 {
 
                                     // Entry j starts j struct sizes past the block start. For
@@ -265,9 +263,7 @@ namespace KeymanLink
                                     // SizeOf(KEYBOARDINFO).
                                     kbdptr = (IntPtr)checked(mem.ToInt64() + (Marshal.SizeOf(typeof(KeymanLink_API.KEYBOARDINFO)) * j));
 
-                                    object o = Marshal.PtrToStructure(kbdptr, typeof(KeymanLink_API.KEYBOARDINFO));
-                                    KeymanLink_API.KEYBOARDINFO kbdinfo = o == null ? default : (KeymanLink_API.KEYBOARDINFO)o;
-                                    kbds[j] = kbdinfo;
+                                    kbds[j] = (KeymanLink_API.KEYBOARDINFO)Marshal.PtrToStructure(kbdptr, typeof(KeymanLink_API.KEYBOARDINFO));
                                 }
 
                                 // Every entry has already been copied into kbds, so the unmanaged
@@ -275,9 +271,7 @@ namespace KeymanLink
                                 Marshal.FreeHGlobal(mem);
 
                                 // Now to get the names.
-                                int fend = checked(count - 1);
-
-                                for (int i = 0, loopTo1 = fend; i <= loopTo1; i++)
+                                for (int i = 0; i < count; i++)
                                 {
 
                                     string kbdname;
@@ -311,13 +305,10 @@ namespace KeymanLink
         {
 
             bool b;
-            int kbdID;
 
             b = Initialize();
             if (b)
             {
-                kbdID = KeymanLink_API.KEYMANID_NONKEYMAN;
-
                 // An empty name or Enable = false switches back to the normal keyboard. A name not
                 // in the list also posts KEYMANID_NONKEYMAN, because KeymanID returns that value.
                 b = Operators.CompareString(pKbdName, "", false) == 0 || !Enable;
@@ -362,19 +353,15 @@ namespace KeymanLink
         public int KeymanID(string KbdName)
         {
 
-            int a, end;
-
             bool b;
 
             b = Initialize();
             if (b)
             {
-                int fend = Keyboards.GetUpperBound(0);
-
-                for (a = Keyboards.GetLowerBound(0), end = fend; a <= end; a++)
+                for (int i = Keyboards.GetLowerBound(0); i <= Keyboards.GetUpperBound(0); i++)
                 {
-                    if (Operators.CompareString(Keyboards[a].KbdName, KbdName, false) == 0)
-                        return Conversions.ToInteger(Keyboards[a].ID);
+                    if (Operators.CompareString(Keyboards[i].KbdName, KbdName, false) == 0)
+                        return Conversions.ToInteger(Keyboards[i].ID);
                 }
             }
             else
@@ -392,7 +379,6 @@ namespace KeymanLink
             KeymanKeyboard result = default;
 
             int kbdID;
-            int a, end;
 
             bool b;
 
@@ -406,13 +392,11 @@ namespace KeymanLink
                 b = kbdID != KeymanLink_API.KEYMANID_NONKEYMAN;
                 if (b)
                 {
-                    int fend = Keyboards.GetUpperBound(0);
-
-                    for (a = Keyboards.GetLowerBound(0), end = fend; a <= end; a++)
+                    for (int i = Keyboards.GetLowerBound(0); i <= Keyboards.GetUpperBound(0); i++)
                     {
-                        if (kbdID == Conversions.ToDouble(Keyboards[a].ID))
+                        if (kbdID == Conversions.ToDouble(Keyboards[i].ID))
                         {
-                            result = Keyboards[a];
+                            result = Keyboards[i];
                             break;
                         }
                     }
